@@ -1,0 +1,9 @@
+namespace G4CompassMath.Data
+{
+    /// <summary>
+    /// Information kept beside a calibration. The library reads none of it.
+    /// </summary>
+    public class CalInfo
+    {
+    }
+}
