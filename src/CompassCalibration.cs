@@ -763,6 +763,8 @@ namespace G4CompassMath.Calculations
             setup.CellWidth = 20.0;         // 20 deg heading cells
             setup.MaxUndefinedVerticalStripInDegrees = 60;       // allow 60 deg above or below
             setup.MaxUndefinedHorizontalStripInDegrees = 80;     // allow 80 deg left or right
+            CoverageAnalyzerPitch = new CoverageAnalyzer();
+            CoverageAnalyzerRoll = new CoverageAnalyzer();
             // for pitch, pretend heading is "x" and "pitch" is "y"
             for (int i = 0; i < CorrectedHpr.Count; i++)
             {
@@ -1382,6 +1384,7 @@ namespace G4CompassMath.Calculations
         // Stores in the CorrectedHpr list for further processing
         public void ComputeCorrectedHpr(CalCoefficients coefs)
         {
+            CorrectedHpr.Clear();
             for (int i = 0; i < this.RawData.Count; i++)
             {
                 CalPoint m2 = new CalPoint().CorrectRawPoint(RawData[i].M, coefs);
@@ -1558,6 +1561,7 @@ namespace G4CompassMath.Calculations
 
             // populate the data structure with the resultant averaged values.
             CheckPlotPolyLine pline = this.MagneticErrorCheckLine;
+            pline.CheckPlotPolyLineList.Clear();
             for (int sectorIndex = 0; sectorIndex < 36; sectorIndex++)
             {// there are 36 sectors each is 10 degrees in heading
                 pline.CheckPlotPolyLineList.Add(new CheckPlotPoint());
