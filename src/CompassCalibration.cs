@@ -373,7 +373,7 @@ namespace G4CompassMath.Calculations
                 if (File.Exists(filePath))
                     return false;
 
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
                 for (int i = 0; i < RawData.Count; i++)
                 {
                     CalSample s1 = RawData[i];
@@ -478,7 +478,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
 
                 for (int i = 0; i < RawData.Count; i++)
                 {
@@ -558,7 +558,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
 
                 for (int i = 0; i < RawHpr.Count; i++)
                 {
@@ -581,7 +581,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
 
                 for (int i = 0; i < CorrectedHpr.Count; i++)
                 {
@@ -609,7 +609,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
                 string line = "";
                 for (int i = 0; i < CompSetup.AlignmentMatrix.GetLength(0); i++)
                 {
@@ -636,7 +636,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamReader file = File.OpenText(filePath);
+                using StreamReader file = File.OpenText(filePath);
                 string a1 = file.ReadLine();
                 if (a1 == null)
                     return false;
@@ -669,7 +669,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamWriter file = File.CreateText(filePath);
+                using StreamWriter file = File.CreateText(filePath);
                 string line1 = "";
                 string line2 = "";
                 string line3 = (MasterPass.Coefs.HardIronOffsets.X).ToString("F2", NumberFormatInfo.InvariantInfo) + " " +
@@ -712,7 +712,7 @@ namespace G4CompassMath.Calculations
         {
             try
             {
-                StreamReader file = File.OpenText(filePath);
+                using StreamReader file = File.OpenText(filePath);
                 string a1 = file.ReadLine();
                 string a2 = file.ReadLine();
                 string a3 = file.ReadLine();

@@ -132,6 +132,7 @@ namespace G4CompassMath.Tests
             CompassCalibration loaded = new CompassCalibration();
             Assert.True(loaded.LoadCompassAligmentFromTextFile(PathOf("align.txt")));
             Assert.Equal(cal.CompSetup.AlignmentMatrix, loaded.CompSetup.AlignmentMatrix);
+            File.Open(PathOf("align.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -142,6 +143,7 @@ namespace G4CompassMath.Tests
 
             CompassCalibration loaded = new CompassCalibration();
             Assert.True(loaded.LoadCompassCoefficientsFromTextFile(PathOf("coefs.txt")));
+            File.Open(PathOf("coefs.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             CalCoefficients a = cal.MasterPass.Coefs;
             CalCoefficients b = loaded.MasterPass.Coefs;
             Assert.Equal(a.HardIronOffsets.Z, b.HardIronOffsets.Z, 0.005);
