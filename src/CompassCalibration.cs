@@ -177,7 +177,7 @@ namespace G4CompassMath.Calculations
                 else if (line.StartsWith("CO:"))
                 {
                     byte tmp = byte.Parse(line.Remove(0, 3), NumberFormatInfo.InvariantInfo);
-                    (this.CompSetup.CompassOrientation) = (CompassOrientation)tmp;
+                    CompSetup.CompassOrientation = (CompassOrientation)tmp;
                 }
                 else if (line.StartsWith("SystemOrientation:"))
                 {
@@ -274,7 +274,7 @@ namespace G4CompassMath.Calculations
                     // An unparseable time becomes DateTime.MinValue rather than failing the load.
                     if (!DateTime.TryParse(line.Remove(0, 9), DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeLocal, out tmp))
                         tmp = DateTime.MinValue;
-                    (this.CalibrationTime) = tmp;
+                    CalibrationTime = tmp;
                 }
                 else if (line.StartsWith("CAL_DURATION:"))
                 {
@@ -379,18 +379,18 @@ namespace G4CompassMath.Calculations
                     CalSample s1 = RawData[i];
                     // Samples are written with one decimal, so a save and reload rounds each raw
                     // value to 0.1.
-                    string line = "$X" + (s1.M.X).ToString("F1", NumberFormatInfo.InvariantInfo) +
-                                "Y" + (s1.M.Y).ToString("F1", NumberFormatInfo.InvariantInfo) +
-                                "Z" + (s1.M.Z).ToString("F1", NumberFormatInfo.InvariantInfo) +
+                    string line = "$X" + s1.M.X.ToString("F1", NumberFormatInfo.InvariantInfo) +
+                                "Y" + s1.M.Y.ToString("F1", NumberFormatInfo.InvariantInfo) +
+                                "Z" + s1.M.Z.ToString("F1", NumberFormatInfo.InvariantInfo) +
                                 "U" + s1.A.X.ToString("F1", NumberFormatInfo.InvariantInfo) +
                                 "V" + s1.A.Y.ToString("F1", NumberFormatInfo.InvariantInfo) +
                                 "W" + s1.A.Z.ToString("F1", NumberFormatInfo.InvariantInfo);
                     file.WriteLine(line);
                 }
                 file.WriteLine("CAL_TIME:" + CalibrationTime.ToString("yyyy/MM/dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo));
-                file.WriteLine("CAL_DURATION:" + (CalibrationDuration).TotalSeconds.ToString("F2", NumberFormatInfo.InvariantInfo));
+                file.WriteLine("CAL_DURATION:" + CalibrationDuration.TotalSeconds.ToString("F2", NumberFormatInfo.InvariantInfo));
                 file.WriteLine("SOLUTION:" + MasterPass.Name);
-                file.WriteLine("PPC:" + (MasterPass.Statistics.AvgPointsPerCell).ToString("F4", NumberFormatInfo.InvariantInfo));
+                file.WriteLine("PPC:" + MasterPass.Statistics.AvgPointsPerCell.ToString("F4", NumberFormatInfo.InvariantInfo));
                 // Written as "CO:". The loader accepts both "CO:" and "SO:" for the compass
                 // orientation.
                 file.WriteLine("CO:" + ((int)CompSetup.CompassOrientation).ToString(NumberFormatInfo.InvariantInfo));
@@ -430,8 +430,8 @@ namespace G4CompassMath.Calculations
                     file.WriteLine("Failed Calibration. Please Repeat Calibration!");
                 else
                     file.WriteLine("Passed Calibration");
-                file.WriteLine("Error from calibration: " + (MasterPass.Statistics.CalErrorInDegrees).ToString("F2", NumberFormatInfo.InvariantInfo) + " deg");
-                file.WriteLine("Mean Magnitude: " + (MasterPass.Statistics.MeanMagnitude).ToString("F2", NumberFormatInfo.InvariantInfo));
+                file.WriteLine("Error from calibration: " + MasterPass.Statistics.CalErrorInDegrees.ToString("F2", NumberFormatInfo.InvariantInfo) + " deg");
+                file.WriteLine("Mean Magnitude: " + MasterPass.Statistics.MeanMagnitude.ToString("F2", NumberFormatInfo.InvariantInfo));
 
                 file.WriteLine("Pitch: " + TiltScore.PitchBandMinInDegrees.ToString(NumberFormatInfo.InvariantInfo) + "/" +
                             TiltScore.PitchBandMaxInDegrees.ToString(NumberFormatInfo.InvariantInfo) + "  Roll: " +
@@ -450,9 +450,9 @@ namespace G4CompassMath.Calculations
                         // none was given.
                         if (!double.IsNaN(pt.ReferenceHeading))
                             line += "$REF" + pt.ReferenceHeading.ToString("F1", NumberFormatInfo.InvariantInfo);
-                        line += "$X" + (s1.M.X).ToString("F1", NumberFormatInfo.InvariantInfo) +
-                            "Y" + (s1.M.Y).ToString("F1", NumberFormatInfo.InvariantInfo) +
-                            "Z" + (s1.M.Z).ToString("F1", NumberFormatInfo.InvariantInfo) +
+                        line += "$X" + s1.M.X.ToString("F1", NumberFormatInfo.InvariantInfo) +
+                            "Y" + s1.M.Y.ToString("F1", NumberFormatInfo.InvariantInfo) +
+                            "Z" + s1.M.Z.ToString("F1", NumberFormatInfo.InvariantInfo) +
                             "U" + s1.A.X.ToString("F1", NumberFormatInfo.InvariantInfo) +
                             "V" + s1.A.Y.ToString("F1", NumberFormatInfo.InvariantInfo) +
                             "W" + s1.A.Z.ToString("F1", NumberFormatInfo.InvariantInfo);
@@ -483,12 +483,12 @@ namespace G4CompassMath.Calculations
                 for (int i = 0; i < RawData.Count; i++)
                 {
                     CalSample s1 = RawData[i];
-                    string line = (s1.M.X).ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
-                        (s1.M.Y).ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
-                        (s1.M.Z).ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
-                        (s1.A.X).ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
-                        (s1.A.Y).ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
-                        (s1.A.Z).ToString("F1", NumberFormatInfo.InvariantInfo);
+                    string line = s1.M.X.ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
+                        s1.M.Y.ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
+                        s1.M.Z.ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
+                        s1.A.X.ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
+                        s1.A.Y.ToString("F1", NumberFormatInfo.InvariantInfo) + " " +
+                        s1.A.Z.ToString("F1", NumberFormatInfo.InvariantInfo);
                     file.WriteLine(line);
                 }
                 file.Close();
@@ -672,21 +672,21 @@ namespace G4CompassMath.Calculations
                 using StreamWriter file = File.CreateText(filePath);
                 string line1 = "";
                 string line2 = "";
-                string line3 = (MasterPass.Coefs.HardIronOffsets.X).ToString("F2", NumberFormatInfo.InvariantInfo) + " " +
-                    (MasterPass.Coefs.HardIronOffsets.Y).ToString("F2", NumberFormatInfo.InvariantInfo) + " " +
-                    (MasterPass.Coefs.HardIronOffsets.Z).ToString("F2", NumberFormatInfo.InvariantInfo);
-                string line4 = (MasterPass.Coefs.SoftIronScales.X).ToString("F4", NumberFormatInfo.InvariantInfo) + " " +
-                    (MasterPass.Coefs.SoftIronScales.Y).ToString("F4", NumberFormatInfo.InvariantInfo) + " " +
-                    (MasterPass.Coefs.SoftIronScales.Z).ToString("F4", NumberFormatInfo.InvariantInfo);
+                string line3 = MasterPass.Coefs.HardIronOffsets.X.ToString("F2", NumberFormatInfo.InvariantInfo) + " " +
+                    MasterPass.Coefs.HardIronOffsets.Y.ToString("F2", NumberFormatInfo.InvariantInfo) + " " +
+                    MasterPass.Coefs.HardIronOffsets.Z.ToString("F2", NumberFormatInfo.InvariantInfo);
+                string line4 = MasterPass.Coefs.SoftIronScales.X.ToString("F4", NumberFormatInfo.InvariantInfo) + " " +
+                    MasterPass.Coefs.SoftIronScales.Y.ToString("F4", NumberFormatInfo.InvariantInfo) + " " +
+                    MasterPass.Coefs.SoftIronScales.Z.ToString("F4", NumberFormatInfo.InvariantInfo);
                 int k = 0;
-                for (int i = 0; i < (MasterPass.Coefs.RotationMatrix.GetLength(0)); i++)
+                for (int i = 0; i < MasterPass.Coefs.RotationMatrix.GetLength(0); i++)
                 {
                     for (int j = 0; j < MasterPass.Coefs.RotationMatrix.GetLength(1); j++)
                     {
-                        line1 = line1 + (MasterPass.Coefs.RotationMatrix[i, j]).ToString("F4", NumberFormatInfo.InvariantInfo) + " ";
+                        line1 = line1 + MasterPass.Coefs.RotationMatrix[i, j].ToString("F4", NumberFormatInfo.InvariantInfo) + " ";
                         // k walks the flat nine-element Rs matrix in step with the row-major loop
                         // over the rotation matrix.
-                        line2 = line2 + (MasterPass.Coefs.RsSoftIronMatrix3X3[k]).ToString("F4", NumberFormatInfo.InvariantInfo) + " ";
+                        line2 = line2 + MasterPass.Coefs.RsSoftIronMatrix3X3[k].ToString("F4", NumberFormatInfo.InvariantInfo) + " ";
                         k++;
                     }
                 }
@@ -787,16 +787,16 @@ namespace G4CompassMath.Calculations
             // use max of both pitch and roll vals and center at mean
             this.TiltScore.PitchBandMinInDegrees = meanPitchDeg - maxDeltaDeg / 2.0;
             // Bands are clamped to ±90 degrees, the physical range of pitch and roll.
-            if (this.TiltScore.PitchBandMinInDegrees < (-90.0))
+            if (this.TiltScore.PitchBandMinInDegrees < -90.0)
                 this.TiltScore.PitchBandMinInDegrees = -90.0;
             this.TiltScore.PitchBandMaxInDegrees = meanPitchDeg + maxDeltaDeg / 2.0;
-            if (this.TiltScore.PitchBandMaxInDegrees > (90.0))
+            if (this.TiltScore.PitchBandMaxInDegrees > 90.0)
                 this.TiltScore.PitchBandMaxInDegrees = 90.0;
             this.TiltScore.RollBandMinInDegrees = meanRollDeg - maxDeltaDeg / 2.0;
-            if (this.TiltScore.RollBandMinInDegrees < (-90.0))
+            if (this.TiltScore.RollBandMinInDegrees < -90.0)
                 this.TiltScore.RollBandMinInDegrees = -90.0;
             this.TiltScore.RollBandMaxInDegrees = meanRollDeg + maxDeltaDeg / 2.0;
-            if (this.TiltScore.RollBandMaxInDegrees > (90.0))
+            if (this.TiltScore.RollBandMaxInDegrees > 90.0)
                 this.TiltScore.RollBandMaxInDegrees = 90.0;
         }
 
@@ -1052,8 +1052,8 @@ namespace G4CompassMath.Calculations
                 pass.Statistics.AvgPointsPerCell = ppc;
                 pass.Name = "Pass " + np.ToString() +
                     "(" + CalTypeName(calTypeIn) + ",bins=" + pass.InputData.Count.ToString(NumberFormatInfo.InvariantInfo) + " x " +
-                    (nominalCellSizeInDegrres).ToString("F2", NumberFormatInfo.InvariantInfo) + "° x " +
-                    (ppc).ToString("F1", NumberFormatInfo.InvariantInfo) + "p)";
+                    nominalCellSizeInDegrres.ToString("F2", NumberFormatInfo.InvariantInfo) + "° x " +
+                    ppc.ToString("F1", NumberFormatInfo.InvariantInfo) + "p)";
                 Messages.Add("Compute: " + sourceName + " => " + pass.Name);
 
                 Int32 N = pass.InputData.Count;
@@ -1302,7 +1302,7 @@ namespace G4CompassMath.Calculations
                 + calStats.StdevMagnitudePercentBins6.ToString("F3", NumberFormatInfo.InvariantInfo) + ","
                 + calStats.StdevMagnitudePercentBins10.ToString("F3", NumberFormatInfo.InvariantInfo) + ", ppc="
                 + avgPointsPerCell.ToString("F1", NumberFormatInfo.InvariantInfo) +
-                " score=" + totalScore.ToString("F3", System.Globalization.NumberFormatInfo.InvariantInfo);
+                " score=" + totalScore.ToString("F3", NumberFormatInfo.InvariantInfo);
             calStats.AvgPointsPerCell = avgPointsPerCell;
             // Turns the bins-6 percent spread into degrees as atan(pct / 100). For example, 1
             // percent gives about 0.57 degrees.
@@ -1585,7 +1585,7 @@ namespace G4CompassMath.Calculations
                 }
 
                 CheckPlotPoint point = pline.CheckPlotPolyLineList[sector];
-                point.HeadingInDegrees = ((int)sector * 10); // set heading in degrees
+                point.HeadingInDegrees = sector * 10; // set heading in degrees
 
                 if (sectorAverage.Count == 0)
                 {
