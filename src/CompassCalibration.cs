@@ -160,8 +160,7 @@ namespace G4CompassMath.Calculations
                 // A line starting with '$' is one raw sample in the form used by ParseSampleLine.
                 if (line.StartsWith("$"))
                 {
-                    CalSample sampleOut = new CalSample();
-                    if (ParseSampleLine(line.TrimStart('$'), out sampleOut))
+                    if (ParseSampleLine(line.TrimStart('$'), out CalSample sampleOut))
                         compassSamples.Add(sampleOut);
                 }
                 else if (line.StartsWith("OLD_SCORE:"))
@@ -255,8 +254,7 @@ namespace G4CompassMath.Calculations
                         // reference".
                         checkPoint.ReferenceHeading = double.Parse(parts[0], NumberFormatInfo.InvariantInfo);
                     }
-                    CalSample sample = new CalSample();
-                    if (ParseSampleLine(s2, out sample))
+                    if (ParseSampleLine(s2, out CalSample sample))
                     {
                         checkPoint.RawSample = sample;
                         if (CompCheck == null)
@@ -342,7 +340,7 @@ namespace G4CompassMath.Calculations
                 return false;
             }
             // Values are stored as float, so precision beyond float is lost on load.
-            CalSample tmp = new CalSample
+            sampleOut = new CalSample
             {
                 M =
                 {
@@ -357,7 +355,6 @@ namespace G4CompassMath.Calculations
                     Z = (float)double.Parse(tokens[6], NumberFormatInfo.InvariantInfo)
                 }
             };
-            sampleOut = tmp;
             return true;
         }
 
@@ -528,14 +525,14 @@ namespace G4CompassMath.Calculations
                                 return false;
                             else
                             {
-                                CalSample holder_sample = new CalSample();
-                                holder_sample.M.X = double.Parse(values[0], NumberFormatInfo.InvariantInfo);
-                                holder_sample.M.Y = double.Parse(values[1], NumberFormatInfo.InvariantInfo);
-                                holder_sample.M.Z = double.Parse(values[2], NumberFormatInfo.InvariantInfo);
-                                holder_sample.A.X = double.Parse(values[3], NumberFormatInfo.InvariantInfo);
-                                holder_sample.A.Y = double.Parse(values[4], NumberFormatInfo.InvariantInfo);
-                                holder_sample.A.Z = double.Parse(values[5], NumberFormatInfo.InvariantInfo);
-                                RawData.Add(holder_sample);
+                                CalSample sample = new CalSample();
+                                sample.M.X = double.Parse(values[0], NumberFormatInfo.InvariantInfo);
+                                sample.M.Y = double.Parse(values[1], NumberFormatInfo.InvariantInfo);
+                                sample.M.Z = double.Parse(values[2], NumberFormatInfo.InvariantInfo);
+                                sample.A.X = double.Parse(values[3], NumberFormatInfo.InvariantInfo);
+                                sample.A.Y = double.Parse(values[4], NumberFormatInfo.InvariantInfo);
+                                sample.A.Z = double.Parse(values[5], NumberFormatInfo.InvariantInfo);
+                                RawData.Add(sample);
                             }
                         }
                     }
@@ -562,11 +559,11 @@ namespace G4CompassMath.Calculations
 
                 for (int i = 0; i < RawHpr.Count; i++)
                 {
-                    Hpr h_val = RawHpr[i];
-                    string line = h_val.HeadingDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.PitchDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.RollDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.TiltDeg.ToString("F2", NumberFormatInfo.InvariantInfo);
+                    Hpr hpr = RawHpr[i];
+                    string line = hpr.HeadingDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.PitchDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.RollDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.TiltDeg.ToString("F2", NumberFormatInfo.InvariantInfo);
                     file.WriteLine(line);
                 }
                 file.Close();
@@ -585,11 +582,11 @@ namespace G4CompassMath.Calculations
 
                 for (int i = 0; i < CorrectedHpr.Count; i++)
                 {
-                    Hpr h_val = CorrectedHpr[i];
-                    string line = h_val.HeadingDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.PitchDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.RollDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
-                        h_val.TiltDeg.ToString("F2", NumberFormatInfo.InvariantInfo);
+                    Hpr hpr = CorrectedHpr[i];
+                    string line = hpr.HeadingDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.PitchDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.RollDeg.ToString("F2", NumberFormatInfo.InvariantInfo) + "," +
+                        hpr.TiltDeg.ToString("F2", NumberFormatInfo.InvariantInfo);
                     file.WriteLine(line);
                 }
                 file.Close();
@@ -770,9 +767,9 @@ namespace G4CompassMath.Calculations
             {
                 // Heading is used as x and pitch or roll as y, so coverage is measured per heading
                 // column.
-                Hpr holderHPR = new Hpr(this.CorrectedHpr[i].HeadingDeg, this.CorrectedHpr[i].PitchDeg, this.CorrectedHpr[i].RollDeg, this.CorrectedHpr[i].TiltDeg);
-                this.CoverageAnalyzerPitch.AddPoint(holderHPR.HeadingDeg, holderHPR.PitchDeg);
-                this.CoverageAnalyzerRoll.AddPoint(holderHPR.HeadingDeg, holderHPR.RollDeg);
+                Hpr hpr = CorrectedHpr[i];
+                this.CoverageAnalyzerPitch.AddPoint(hpr.HeadingDeg, hpr.PitchDeg);
+                this.CoverageAnalyzerRoll.AddPoint(hpr.HeadingDeg, hpr.RollDeg);
             }
             this.CoverageAnalyzerPitch.Compute(setup);
             this.CoverageAnalyzerRoll.Compute(setup);
@@ -962,7 +959,7 @@ namespace G4CompassMath.Calculations
         {
             for (int i = 0; i < np; i++)
             {
-                CalPoint m = new CalPoint(inputData[i].X, inputData[i].Y, inputData[i].Z);
+                CalPoint m = inputData[i];
                 mx[i] = m.X;
                 my[i] = m.Y;
                 mz[i] = m.Z;
@@ -1364,7 +1361,6 @@ namespace G4CompassMath.Calculations
         {
             // Uses the Rs matrix form of the master coefficients.
             // ComputeCorrectedHpr(CalCoefficients) uses CorrectRawPoint instead.
-            CalCoefficients c1 = MasterPass.Coefs;
             CalPoint m2 = CorrectRawPoint_ThruRsMatrix(rawData.M, this.MasterPass.Coefs.HardIronOffsets, this.MasterPass.Coefs.RsSoftIronMatrix3X3);
             CalPoint a1 = rawData.A;
             CompassG2Math.ComputeHPR_withTilt(a1.X, a1.Y, a1.Z, m2.X, m2.Y, m2.Z,
@@ -1373,7 +1369,6 @@ namespace G4CompassMath.Calculations
         // Same as above, also returns the strength of the corrected magnetic field
         public void ComputeCorrectedHpr(CalSample rawData, ref Hpr hpr, out double magneticStrength)
         {
-            CalCoefficients c1 = MasterPass.Coefs;
             CalPoint m2 = CorrectRawPoint_ThruRsMatrix(rawData.M, MasterPass.Coefs.HardIronOffsets, MasterPass.Coefs.RsSoftIronMatrix3X3);
             CalPoint a1 = rawData.A;
             magneticStrength = m2.Magnitude();
@@ -1389,10 +1384,10 @@ namespace G4CompassMath.Calculations
             {
                 CalPoint m2 = new CalPoint().CorrectRawPoint(RawData[i].M, coefs);
                 CalPoint a1 = RawData[i].A;
-                Hpr holderHPR = new Hpr();
+                Hpr hpr = new Hpr();
                 CompassG2Math.ComputeHPR_withTilt(a1.X, a1.Y, a1.Z, m2.X, m2.Y, m2.Z,
-                        CompSetup.AlignmentMatrix, (byte)CompSetup.SystemOrientation, ref holderHPR.HeadingDeg, ref holderHPR.PitchDeg, ref holderHPR.RollDeg, ref holderHPR.TiltDeg);
-                CorrectedHpr.Add(holderHPR);
+                        CompSetup.AlignmentMatrix, (byte)CompSetup.SystemOrientation, ref hpr.HeadingDeg, ref hpr.PitchDeg, ref hpr.RollDeg, ref hpr.TiltDeg);
+                CorrectedHpr.Add(hpr);
             }
         }
 
@@ -1461,7 +1456,6 @@ namespace G4CompassMath.Calculations
             Passes.Clear();
             CorrectedHpr.Clear();
             MasterCalSetup.Reset();
-            CorrectedHpr.Clear();
             MasterPass.Reset();
             Messages.Clear();
             CompCheck?.ResetResults();
@@ -1503,9 +1497,6 @@ namespace G4CompassMath.Calculations
         /// </summary>
         public void ComputeMagneticErrorLine()
         {
-            // list of heading, pitch, roll of the corrected points
-            List<Hpr> compasssCorrectedHeadingPitchRollList = this.CorrectedHpr;
-
             List<List<ErrorCell>> errorCellSectorTiltMap = new List<List<ErrorCell>>();
             for (int sectorCountIndex = 0; sectorCountIndex < 36; sectorCountIndex++)
             {// there are 36 10 degree sections in 360 degrees
@@ -1535,18 +1526,18 @@ namespace G4CompassMath.Calculations
                 double magneticStrengthError = (CorrectRawPoint_ThruRsMatrix(rawSample.M, MasterPass.Coefs.HardIronOffsets, MasterPass.Coefs.RsSoftIronMatrix3X3).Magnitude() - meanMagnitude) / meanMagnitude * 100;
                 // if the heading, pitch, roll is computable, add the error to the correct spot
                 // so we can average correctly for the error line.
-                if (!Double.IsNaN(compasssCorrectedHeadingPitchRollList[rawPointIndex].HeadingDeg))
+                if (!Double.IsNaN(CorrectedHpr[rawPointIndex].HeadingDeg))
                 {
                     // get the heading back into positive 0..360 form
-                    int head = (int)(compasssCorrectedHeadingPitchRollList[rawPointIndex].HeadingDeg);
+                    int head = (int)CorrectedHpr[rawPointIndex].HeadingDeg;
                     if (head < 0)
                         head += 360;
                     if (head >= 360)
                         head -= 360;
                     // compute the heading sector index from 0..35 with sectors being 10 degree wide
                     int headingSectorIndex = head / 10;
-                    int pitch = (int)(compasssCorrectedHeadingPitchRollList[rawPointIndex].PitchDeg);
-                    int roll = (int)(compasssCorrectedHeadingPitchRollList[rawPointIndex].RollDeg);
+                    int pitch = (int)CorrectedHpr[rawPointIndex].PitchDeg;
+                    int roll = (int)CorrectedHpr[rawPointIndex].RollDeg;
                     // compute the pitch bin and roll bin, 5 degrees each
                     int pitchBin = pitch / 5;
                     int rollBin = roll / 5;
@@ -1597,10 +1588,10 @@ namespace G4CompassMath.Calculations
                     // / 100). The largest absolute value becomes the calibration error.
                     point.ErrorInDegrees = Math.Atan(sectorAverage.Average() / 100.0) * 57.29577951;
 
-                    double holder_error_in_deg = Math.Abs(point.ErrorInDegrees);
-                    if (holder_error_in_deg > maxErrorInDegrees)
+                    double absErrorInDegrees = Math.Abs(point.ErrorInDegrees);
+                    if (absErrorInDegrees > maxErrorInDegrees)
                     {
-                        maxErrorInDegrees = holder_error_in_deg;
+                        maxErrorInDegrees = absErrorInDegrees;
                     }
                 }
             }
