@@ -34,7 +34,7 @@ namespace G4CompassMath.Calculations
             {
                 double x = (point.X % 360.0 + 360.0) % 360.0;
                 int column = Math.Min((int)(x / setup.CellWidth), columnCount - 1);
-                (columns[column] = columns[column] ?? new List<double>()).Add(point.Y);
+                (columns[column] ??= new List<double>()).Add(point.Y);
             }
 
             // The longest run of empty columns, going round 360 degrees.
